@@ -22,7 +22,7 @@ namespace MQSDatabase
             {
                 mStatus = new MQSCOMMON.StatusInfo();
 
-                if (!AreAllTransactionsCompleted())
+                if (AreAllTransactionsCompleted())
                 {
                     mConnection = new OracleConnection();
                     mConnection.ConnectionString = MQSCOMMON.ConfigManager.AppConnectionString;
@@ -86,7 +86,7 @@ namespace MQSDatabase
                 // Please note that any existing ADO.NET transaction will be ignored, resulting in
                 // a nested transaction.
 
-                if (!AreAllTransactionsCompleted())
+                if (AreAllTransactionsCompleted())
                 {
                     if (mConnection != null)
                     {

@@ -47,6 +47,12 @@ namespace MQSDatabase
                     case "MQSORACLIENT":
                        databaseLoader = "MQSDatabase.MQSORACLIENT,garsavo.MQSDATA";
                         break;
+                    case "MQSEnterpriseService":
+                       databaseLoader = "MQSDatabase.MQSEnterpriseService,garsavo.MQSDATA";
+                        break;
+                    case "MQSTransactionScope":
+                       databaseLoader = "MQSDatabase.MQSTransactionScope,garsavo.MQSDATA";
+                        break;
                     default:
                         databaseLoader = "MQSDatabase.MQSADONet,garsavo.MQSDATA";
                         break;

@@ -23,6 +23,7 @@ namespace MQSDatabase
 				mConnection.ConnectionString = ConfigManager.AppConnectionString;
 				mConnection.Open();
 				mCommand			= mConnection.CreateCommand();
+				mDataAdapter		= new OracleDataAdapter((OracleCommand)mCommand);
 		    }
 		    catch (Exception exp)
 		    {
@@ -255,7 +256,7 @@ namespace MQSDatabase
 	    		if (mDoc == null)
 	    		{
 					mDoc = new XmlDocument();
-		    		mDoc.Load(ConfigManager.InstallPath + "\\SQL\\Oracle-Queries.xml");
+		    		mDoc.Load(ConfigManager.InstallPath + System.IO.Path.DirectorySeparatorChar + "SQL" + System.IO.Path.DirectorySeparatorChar + "Oracle-Queries.xml");
 	    		}
 				string query = ((XmlElement)mDoc.GetElementsByTagName("Q-" + queryid.ToString())[0]).GetAttribute("Text");
 				return query;

@@ -28,6 +28,7 @@ namespace MQSDatabase
                 mConnection.Open();
 
                 mCommand = mConnection.CreateCommand();
+                mDataAdapter = new OracleDataAdapter((OracleCommand)mCommand);
             }
             catch(Exception ex) 
             {
@@ -48,7 +49,7 @@ namespace MQSDatabase
                 // Please note that any existing ADO.NET transaction will be ignored, resulting in
                 // a nested transaction.
 
-                if (!AreAllTransactionsCompleted())
+                if (AreAllTransactionsCompleted())
                 {
                     if (mConnection != null)
                     {
@@ -70,7 +71,17 @@ namespace MQSDatabase
                         dconn.EnlistTransaction(trans); 
                     }
                 }
-                sTransactionsCount++;
+
+                // Increment transaction count.
+                if (System.Web.HttpContext.Current != null)
+                {
+                    if (System.Web.HttpContext.Current.Items["TransactionsCount"] != null)
+                        System.Web.HttpContext.Current.Items["TransactionsCount"] = (Convert.ToInt16(System.Web.HttpContext.Current.Items["TransactionsCount"]) + 1);
+                    else
+                        System.Web.HttpContext.Current.Items["TransactionsCount"] = 1;
+                }
+                else
+                    MQSConnection.sStaticTransactionsCount++;
 
                 }
             catch(Exception ex) 
@@ -140,6 +151,10 @@ namespace MQSDatabase
                     trans.Rollback();
                     Transaction.Current = null;
                     trans.Dispose();
+                    if (System.Web.HttpContext.Current == null)
+                        MQSConnection.sStaticTransactionsCount = 0;
+                    else
+                        System.Web.HttpContext.Current.Items["TransactionsCount"] = null;
                     sTransactionsCount = 0;
                 }
             }
@@ -339,7 +354,7 @@ namespace MQSDatabase
                 if(MQSConnection.mDoc == null)
                 {
                     MQSConnection.mDoc = new System.Xml.XmlDocument();
-                    MQSConnection.mDoc.Load(MQSCOMMON.ConfigManager.InstallPath + "\\SQL\\Oracle-Queries.xml");
+                    MQSConnection.mDoc.Load(MQSCOMMON.ConfigManager.InstallPath + System.IO.Path.DirectorySeparatorChar + "SQL" + System.IO.Path.DirectorySeparatorChar + "Oracle-Queries.xml");
                 }
 
                 string sqlText = ((System.Xml.XmlElement)(MQSConnection.mDoc.GetElementsByTagName("Q-" + queryid.ToString())[0])).GetAttribute("Text");
