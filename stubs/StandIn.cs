@@ -15,10 +15,12 @@ namespace OracleStandIn
     {
         internal readonly MySqlConnection mysql = new MySqlConnection();
 
+        // a procedure's parameters are bound by position, as ODP.NET does by default, and the server
+        // itself answers for the procedure (MySql.Data's own check of it gives no error number)
         public override string ConnectionString
         {
             get { return mysql.ConnectionString; }
-            set { mysql.ConnectionString = value; }
+            set { mysql.ConnectionString = value + ";Check Parameters=false"; }
         }
 
         public override string Database => mysql.Database;
