@@ -12,10 +12,11 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // The test database mqstest that setup.sh creates: its table and procedures, made anew, and what another connection sees.
-static class Db
+public static class Db
 {
     public const string App = "Server=localhost;Database=mqstest;User Id=mqs_app;Password=mqs_app";
     public const string Secure = "Server=localhost;Database=mqstest;User Id=mqs_secure;Password=mqs_secure";
+    public static readonly TheoryData<string> Providers = new TheoryData<string> { "MYSQLNET", "MQSADONet", "MQSORACLIENT", "MQSEnterpriseService", "MQSTransactionScope" };
     const string Status = "OUT p_Errcode INT, OUT p_Errmesg VARCHAR(128), OUT p_RowsAffected INT";
 
     static Db()

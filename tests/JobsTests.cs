@@ -11,11 +11,7 @@ using Xunit;
 public class JobsTests
 {
     [Theory]
-    [InlineData("MYSQLNET")]
-    [InlineData("MQSADONet")]
-    [InlineData("MQSORACLIENT")]
-    [InlineData("MQSEnterpriseService")]
-    [InlineData("MQSTransactionScope")]
+    [MemberData(nameof(Db.Providers), MemberType = typeof(Db))]
     public void SqlTextWithParameters(string provider)
     {
         MQSConnection db = Db.Open(provider);
@@ -55,11 +51,7 @@ public class JobsTests
     }
 
     [Theory]
-    [InlineData("MYSQLNET")]
-    [InlineData("MQSADONet")]
-    [InlineData("MQSORACLIENT")]
-    [InlineData("MQSEnterpriseService")]
-    [InlineData("MQSTransactionScope")]
+    [MemberData(nameof(Db.Providers), MemberType = typeof(Db))]
     public void ProcedureStatus(string provider)
     {
         MQSConnection db = Db.Open(provider);
@@ -79,11 +71,7 @@ public class JobsTests
     }
 
     [Theory]
-    [InlineData("MYSQLNET")]
-    [InlineData("MQSADONet")]
-    [InlineData("MQSORACLIENT")]
-    [InlineData("MQSEnterpriseService")]
-    [InlineData("MQSTransactionScope")]
+    [MemberData(nameof(Db.Providers), MemberType = typeof(Db))]
     public void RefCursorRows(string provider)
     {
         MQSConnection db = Db.Open(provider);
@@ -104,11 +92,7 @@ public class JobsTests
     }
 
     [Theory]
-    [InlineData("MYSQLNET")]
-    [InlineData("MQSADONet")]
-    [InlineData("MQSORACLIENT")]
-    [InlineData("MQSEnterpriseService")]
-    [InlineData("MQSTransactionScope")]
+    [MemberData(nameof(Db.Providers), MemberType = typeof(Db))]
     public void ClobOutput(string provider)
     {
         MQSConnection db = Db.Open(provider);
@@ -197,11 +181,7 @@ public class JobsTests
     }
 
     [Theory]
-    [InlineData("MYSQLNET")]
-    [InlineData("MQSADONet")]
-    [InlineData("MQSORACLIENT")]
-    [InlineData("MQSEnterpriseService")]
-    [InlineData("MQSTransactionScope")]
+    [MemberData(nameof(Db.Providers), MemberType = typeof(Db))]
     public void QueryCatalogue(string provider)
     {
         MQSConnection db = Db.Open(provider);
