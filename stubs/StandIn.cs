@@ -11,16 +11,17 @@ using MySql.Data.MySqlClient;
 
 namespace OracleStandIn
 {
-    public abstract class StandInConnection : DbConnection
+    public abstract class StandInConnection : DbConnection, System.Transactions.IEnlistmentNotification
     {
         internal readonly MySqlConnection mysql = new MySqlConnection();
+        private MySqlTransaction enlisted;
 
         // a procedure's parameters are bound by position, as ODP.NET does by default, and the server
         // itself answers for the procedure (MySql.Data's own check of it gives no error number)
         public override string ConnectionString
         {
             get { return mysql.ConnectionString; }
-            set { mysql.ConnectionString = value + ";Check Parameters=false"; }
+            set { mysql.ConnectionString = value + ";Check Parameters=false;AutoEnlist=false"; }
         }
 
         public override string Database => mysql.Database;
@@ -28,9 +29,39 @@ namespace OracleStandIn
         public override string ServerVersion => mysql.ServerVersion;
         public override ConnectionState State => mysql.State;
         public override void ChangeDatabase(string databaseName) => mysql.ChangeDatabase(databaseName);
-        public override void Open() => mysql.Open();
         public override void Close() => mysql.Close();
-        public override void EnlistTransaction(System.Transactions.Transaction transaction) => mysql.EnlistTransaction(transaction);
+
+        // a connection opened inside a System.Transactions transaction takes part in it, as Oracle's clients do
+        public override void Open()
+        {
+            mysql.Open();
+            if (System.Transactions.Transaction.Current != null)
+                EnlistTransaction(System.Transactions.Transaction.Current);
+        }
+
+        // MySql.Data lets one connection only into a transaction: here each connection takes part on its own,
+        // with a MariaDB transaction that is committed or rolled back when the transaction is
+        public override void EnlistTransaction(System.Transactions.Transaction transaction)
+        {
+            enlisted = mysql.BeginTransaction();
+            transaction.EnlistVolatile(this, System.Transactions.EnlistmentOptions.None);
+        }
+
+        void System.Transactions.IEnlistmentNotification.Prepare(System.Transactions.PreparingEnlistment preparingEnlistment) => preparingEnlistment.Prepared();
+
+        void System.Transactions.IEnlistmentNotification.Commit(System.Transactions.Enlistment enlistment)
+        {
+            enlisted.Commit();
+            enlistment.Done();
+        }
+
+        void System.Transactions.IEnlistmentNotification.Rollback(System.Transactions.Enlistment enlistment)
+        {
+            enlisted.Rollback();
+            enlistment.Done();
+        }
+
+        void System.Transactions.IEnlistmentNotification.InDoubt(System.Transactions.Enlistment enlistment) => enlistment.Done();
 
         // the callers ask for no isolation level: MariaDB's own is taken
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => mysql.BeginTransaction();

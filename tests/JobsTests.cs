@@ -113,6 +113,8 @@ public class JobsTests
     [InlineData("MQSADONet", true)]
     [InlineData("MQSORACLIENT", false)]
     [InlineData("MQSORACLIENT", true)]
+    [InlineData("MQSTransactionScope", false)]
+    [InlineData("MQSTransactionScope", true)]
     public void TransactionsAreCountedAndJoined(string provider, bool webRequest)
     {
         MQSConnection outer = Db.Open(provider);
@@ -145,7 +147,7 @@ public class JobsTests
     }
 
     [Fact]
-    public void TransactionScopeCommitsAtTheLastCommit()
+    public void TransactionScopeRollbackEndsNestedWork()
     {
         MQSConnection db = Db.Open("MQSTransactionScope");
         db.BeginTransaction();
@@ -153,20 +155,15 @@ public class JobsTests
         Db.Insert(db, 1, "one");
         db.CommitTransaction();
         Assert.Equal(0, Db.Count());
-        db.CommitTransaction();
-        Assert.Equal(1, Db.Count());
-
-        db.BeginTransaction();
-        Db.Insert(db, 2, "two");
         db.RollbackTransaction();
-        Assert.Equal(1, Db.Count());
+        Assert.Equal(0, Db.Count());
 
         MQSConnection next = MQSConnection.GetInstance();
         next.BeginTransaction();
-        Db.Insert(next, 3, "three");
-        Assert.Equal(1, Db.Count());
+        Db.Insert(next, 2, "two");
+        Assert.Equal(0, Db.Count());
         next.CommitTransaction();
-        Assert.Equal(2, Db.Count());
+        Assert.Equal(1, Db.Count());
     }
 
     [Fact]
