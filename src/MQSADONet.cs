@@ -176,8 +176,11 @@ namespace MQSDatabase
                         sConnection = (IDbConnection)System.Web.HttpContext.Current.Items["Connection"];
                         sTransaction = (IDbTransaction)System.Web.HttpContext.Current.Items["Transaction"];
 
-                        sTransaction.Commit();
-                        sTransaction.Dispose();
+                        if (sTransaction != null)
+                        {
+                            sTransaction.Commit();
+                            sTransaction.Dispose();
+                        }
                         sConnection.Close();
                         sConnection.Dispose();
 
@@ -383,7 +386,7 @@ namespace MQSDatabase
 
                 if(mStatus.errcode != 0)
                 {
-                    if(mStatus.uinfo.loglevel == 0)
+                    if(mStatus.uinfo != null && mStatus.uinfo.loglevel == 0)
                         MQSCOMMON.MQSLog.Write(mStatus,"Procedure Name : " + mCommand.CommandText);
                     else
                         MQSCOMMON.MQSLog.Write(mStatus);
@@ -513,8 +516,9 @@ namespace MQSDatabase
             {
                 if (MQSConnection.mDoc == null)
                 {
-                    MQSConnection.mDoc = new System.Xml.XmlDocument();
-                    MQSConnection.mDoc.Load(MQSCOMMON.ConfigManager.InstallPath + System.IO.Path.DirectorySeparatorChar + "SQL" + System.IO.Path.DirectorySeparatorChar + "Oracle-Queries.xml");
+                    System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+                    doc.Load(MQSCOMMON.ConfigManager.InstallPath + System.IO.Path.DirectorySeparatorChar + "SQL" + System.IO.Path.DirectorySeparatorChar + "Oracle-Queries.xml");
+                    MQSConnection.mDoc = doc;
                 }
 
                 string sqlText = ((System.Xml.XmlElement)(MQSConnection.mDoc.GetElementsByTagName("Q-" + queryid.ToString())[0])).GetAttribute("Text");

@@ -152,7 +152,7 @@ namespace MQSDatabase
         {
             try
             {
-
+                mStatus.Init();
                 int rowcount = mCommand.ExecuteNonQuery();
                 mStatus.rowcount = rowcount;
             }
@@ -186,6 +186,7 @@ namespace MQSDatabase
             IDataReader dataReader = null;
             try
             {
+                mStatus.Init();
                 if (mCommand == null)
                 {
                     throw new ObjectDisposedException(this.GetType().FullName);

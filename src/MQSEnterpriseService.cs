@@ -157,7 +157,7 @@ namespace MQSDatabase
 				}
 				if (mStatus.errcode!=0)
 				{
-				    if (mStatus.uinfo.loglevel == 0)
+				    if (mStatus.uinfo != null && mStatus.uinfo.loglevel == 0)
 				    	MQSLog.Write(mStatus,"Procedure Name : " + mCommand.CommandText);
 				    else
 					    MQSLog.Write(mStatus);
@@ -255,8 +255,9 @@ namespace MQSDatabase
 			{
 	    		if (mDoc == null)
 	    		{
-					mDoc = new XmlDocument();
-		    		mDoc.Load(ConfigManager.InstallPath + System.IO.Path.DirectorySeparatorChar + "SQL" + System.IO.Path.DirectorySeparatorChar + "Oracle-Queries.xml");
+					XmlDocument doc = new XmlDocument();
+		    		doc.Load(ConfigManager.InstallPath + System.IO.Path.DirectorySeparatorChar + "SQL" + System.IO.Path.DirectorySeparatorChar + "Oracle-Queries.xml");
+					mDoc = doc;
 	    		}
 				string query = ((XmlElement)mDoc.GetElementsByTagName("Q-" + queryid.ToString())[0]).GetAttribute("Text");
 				return query;

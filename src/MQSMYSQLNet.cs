@@ -390,7 +390,10 @@ using MQSCOMMON;
 				mCommand.Parameters.Add(paramStatus);
 
 
-				objResult							= mCommand.ExecuteReader();
+				// MariaDB sends the output values after the rows: the rows are read first, so that the status is filled
+				DataTable rows						= new DataTable();
+				((System.Data.Common.DbDataAdapter)mDataAdapter).Fill(rows);
+				objResult							= rows.CreateDataReader();
                 
 				mStatus.errcode				= ((IDbDataParameter)mCommand.Parameters["p_Errcode"]).Value		== DBNull.Value ? 0 : (int)((IDbDataParameter)mCommand.Parameters["p_Errcode"]).Value;
 				mStatus.errmesg				= ((IDbDataParameter)mCommand.Parameters["p_Errmesg"]).Value		== DBNull.Value ? string.Empty : ((IDbDataParameter)mCommand.Parameters["p_Errmesg"]).Value.ToString();
@@ -403,7 +406,7 @@ using MQSCOMMON;
 			
 				if(mStatus.errcode != 0)
 				{
-                    if(mStatus.uinfo.loglevel == 0)
+                    if(mStatus.uinfo != null && mStatus.uinfo.loglevel == 0)
                         MQSLog.Write(mStatus, "Procedure Name : " +  mCommand.CommandText);
                     else
                         MQSLog.Write(mStatus);
@@ -415,7 +418,7 @@ using MQSCOMMON;
 				mStatus.errmesg							= myex.Message;
 				MQSLog.Write("MQSMYSQLNet.ExecuteProcForRefCursor", myex, mStatus.uinfo);
 
-                if (mStatus.uinfo.loglevel == 0)
+                if (mStatus.uinfo != null && mStatus.uinfo.loglevel == 0)
                     MQSLog.Write(mStatus, mCommand.CommandText);
                 else
                     MQSLog.Write(mStatus); 
@@ -472,7 +475,7 @@ using MQSCOMMON;
 				foreach (IDataParameter p_AddParam in parameters)
 				{
 					IDataParameter param = p_AddParam;
-					bool bFound	= false;
+					bool bFound	= (Int32)((MySql.Data.MySqlClient.MySqlParameter)param).MySqlDbType == (Int32)MySql.Data.MySqlClient.MySqlDbType.TinyBlob;
 					for(int outcnt = 0; outcnt < mCommand.Parameters.Count; outcnt++)
 					{
                         if((Int32)((MySql.Data.MySqlClient.MySqlParameter)param).MySqlDbType  == (Int32)MySql.Data.MySqlClient.MySqlDbType.TinyBlob)
@@ -522,7 +525,7 @@ using MQSCOMMON;
 				if (this.mCommand == null)
 					throw new ObjectDisposedException(this.GetType().FullName);
 
-                bool bFound	= false;
+                bool bFound	= (Int32)((MySql.Data.MySqlClient.MySqlParameter)parameter).MySqlDbType == (Int32)MySql.Data.MySqlClient.MySqlDbType.TinyBlob;
 				for(int outcnt = 0; outcnt < mCommand.Parameters.Count; outcnt++)
 				{
                     if((Int32)((MySql.Data.MySqlClient.MySqlParameter)parameter).MySqlDbType == (Int32)MySql.Data.MySqlClient.MySqlDbType.TinyBlob)
@@ -575,8 +578,9 @@ using MQSCOMMON;
 	
 				if(mDoc == null)
 				{
-					mDoc	= new XmlDocument();
-					mDoc.Load(ConfigManager.InstallPath + Path.DirectorySeparatorChar + "SQL" + Path.DirectorySeparatorChar + "MYSQL-Queries.xml");
+					XmlDocument doc	= new XmlDocument();
+					doc.Load(ConfigManager.InstallPath + Path.DirectorySeparatorChar + "SQL" + Path.DirectorySeparatorChar + "MYSQL-Queries.xml");
+					mDoc	= doc;
 				}
                 sQry = ((XmlElement)mDoc.GetElementsByTagName("Q-" + queryid.ToString())[0]).GetAttribute("Text");          
 

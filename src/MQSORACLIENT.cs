@@ -339,7 +339,7 @@ namespace MQSDatabase
 				}
 				if (mStatus.errcode!=0)
 				{
-				    if (mStatus.uinfo.loglevel == 0)
+				    if (mStatus.uinfo != null && mStatus.uinfo.loglevel == 0)
 				    	MQSLog.Write(mStatus,"Procedure Name : " + mCommand.CommandText);
 				    else
 					    MQSLog.Write(mStatus);
@@ -439,8 +439,9 @@ namespace MQSDatabase
 			    string query;
 	    		if (mDoc == null)
 	    		{
-					mDoc = new XmlDocument();
-		    		mDoc.Load(ConfigManager.InstallPath + Path.DirectorySeparatorChar + "SQL" + Path.DirectorySeparatorChar + "Oracle-Queries.xml");
+					XmlDocument doc = new XmlDocument();
+		    		doc.Load(ConfigManager.InstallPath + Path.DirectorySeparatorChar + "SQL" + Path.DirectorySeparatorChar + "Oracle-Queries.xml");
+					mDoc = doc;
 	    		}
 				query = ((XmlElement)mDoc.GetElementsByTagName("Q-" + queryid.ToString())[0]).GetAttribute("Text");
 				return query;

@@ -260,7 +260,7 @@ namespace MQSDatabase
 
                 if(mStatus.errcode != 0)
                 {
-                    if(mStatus.uinfo.loglevel == 0)
+                    if(mStatus.uinfo != null && mStatus.uinfo.loglevel == 0)
                         MQSCOMMON.MQSLog.Write(mStatus,"Procedure Name : " + mCommand.CommandText);
                     else
                         MQSCOMMON.MQSLog.Write(mStatus);
@@ -291,7 +291,7 @@ namespace MQSDatabase
         /// <returns></returns>
         public override string GetClobData(IDataParameter param)
         {
-            return(((Oracle.DataAccess.Types.OracleClob)param.Value).Value);
+            return((string)((OracleLob)param.Value).Value);
         }
 
         /// <summary>
@@ -353,8 +353,9 @@ namespace MQSDatabase
             {
                 if(MQSConnection.mDoc == null)
                 {
-                    MQSConnection.mDoc = new System.Xml.XmlDocument();
-                    MQSConnection.mDoc.Load(MQSCOMMON.ConfigManager.InstallPath + System.IO.Path.DirectorySeparatorChar + "SQL" + System.IO.Path.DirectorySeparatorChar + "Oracle-Queries.xml");
+                    System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+                    doc.Load(MQSCOMMON.ConfigManager.InstallPath + System.IO.Path.DirectorySeparatorChar + "SQL" + System.IO.Path.DirectorySeparatorChar + "Oracle-Queries.xml");
+                    MQSConnection.mDoc = doc;
                 }
 
                 string sqlText = ((System.Xml.XmlElement)(MQSConnection.mDoc.GetElementsByTagName("Q-" + queryid.ToString())[0])).GetAttribute("Text");

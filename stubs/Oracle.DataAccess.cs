@@ -37,6 +37,7 @@ namespace Oracle.DataAccess.Client
         public OracleParameterStatus Status => NullFetched ? OracleParameterStatus.NullFetched : OracleParameterStatus.Success;
         internal override bool IsCursor => OracleDbType == OracleDbType.RefCursor;
         internal override bool IsClob => OracleDbType == OracleDbType.Clob;
+        internal override object Lob(string value) => new Types.OracleClob(value);
     }
 
     public class OracleException : DbException

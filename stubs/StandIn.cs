@@ -15,6 +15,7 @@ namespace OracleStandIn
     {
         internal readonly MySqlConnection mysql = new MySqlConnection();
         private MySqlTransaction enlisted;
+        private bool closeAtEnd;
 
         // a procedure's parameters are bound by position, as ODP.NET does by default, and the server
         // itself answers for the procedure (MySql.Data's own check of it gives no error number)
@@ -29,7 +30,15 @@ namespace OracleStandIn
         public override string ServerVersion => mysql.ServerVersion;
         public override ConnectionState State => mysql.State;
         public override void ChangeDatabase(string databaseName) => mysql.ChangeDatabase(databaseName);
-        public override void Close() => mysql.Close();
+
+        // a connection that takes part in a transaction is closed when the transaction ends, as Oracle's clients do
+        public override void Close()
+        {
+            if (enlisted == null)
+                mysql.Close();
+            else
+                closeAtEnd = true;
+        }
 
         // a connection opened inside a System.Transactions transaction takes part in it, as Oracle's clients do
         public override void Open()
@@ -52,12 +61,21 @@ namespace OracleStandIn
         void System.Transactions.IEnlistmentNotification.Commit(System.Transactions.Enlistment enlistment)
         {
             enlisted.Commit();
-            enlistment.Done();
+            End(enlistment);
         }
 
         void System.Transactions.IEnlistmentNotification.Rollback(System.Transactions.Enlistment enlistment)
         {
             enlisted.Rollback();
+            End(enlistment);
+        }
+
+        private void End(System.Transactions.Enlistment enlistment)
+        {
+            enlisted = null;
+            if (closeAtEnd)
+                mysql.Close();
+            closeAtEnd = false;
             enlistment.Done();
         }
 
@@ -69,7 +87,7 @@ namespace OracleStandIn
         protected override void Dispose(bool disposing)
         {
             if (disposing)
-                mysql.Dispose();
+                Close();
             base.Dispose(disposing);
         }
     }
@@ -154,7 +172,7 @@ namespace OracleStandIn
 
         // Runs the command and keeps its first result set. The output values are handed back to the
         // parameters at once, as Oracle does (MariaDB sends them after the rows); a ref cursor
-        // parameter gets a reader over the rows, a CLOB an OracleClob.
+        // parameter gets a reader over the rows, a CLOB the lob object of the caller's namespace.
         private DataTable Run(out int rows)
         {
             DataTable table = new DataTable();
@@ -188,7 +206,7 @@ namespace OracleStandIn
                     {
                         object value = command.Parameters[parameter.ParameterName].Value;
                         parameter.NullFetched = value == null || value == DBNull.Value;
-                        parameter.Value = parameter.IsClob && !parameter.NullFetched ? new Oracle.DataAccess.Types.OracleClob(value.ToString()) : value;
+                        parameter.Value = parameter.IsClob && !parameter.NullFetched ? parameter.Lob(value.ToString()) : value;
                     }
                 }
             }
@@ -202,6 +220,7 @@ namespace OracleStandIn
         internal bool NullFetched;
         internal abstract bool IsCursor { get; }
         internal abstract bool IsClob { get; }
+        internal abstract object Lob(string value);
 
         public override DbType DbType
         {

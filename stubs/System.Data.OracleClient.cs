@@ -29,6 +29,21 @@ namespace System.Data.OracleClient
         public OracleType OracleType { get; set; }
         internal override bool IsCursor => OracleType == OracleType.Cursor;
         internal override bool IsClob => OracleType == OracleType.Clob;
+        internal override object Lob(string value) => new OracleLob(value);
+    }
+
+    // a CLOB that came back from the server, held whole
+    public class OracleLob
+    {
+        private readonly string value;
+
+        internal OracleLob(string value)
+        {
+            this.value = value;
+        }
+
+        public object Value => value;
+        public override string ToString() => value;
     }
 
     public class OracleException : DbException

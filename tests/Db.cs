@@ -26,7 +26,8 @@ public static class Db
             "IF IFNULL(p_name, '') = '' THEN SET p_Errcode = 100, p_Errmesg = 'name is required', p_RowsAffected = 0; " +
             "ELSE INSERT INTO mqs_item VALUES (p_id, p_name); SET p_Errcode = 0, p_Errmesg = NULL, p_RowsAffected = ROW_COUNT(); END IF; END");
         Exec("CREATE OR REPLACE PROCEDURE mqs_list(p_min INT, " + Status + ") BEGIN " +
-            "SELECT id, name FROM mqs_item WHERE id >= p_min ORDER BY id; SET p_Errcode = 0, p_RowsAffected = FOUND_ROWS(); END");
+            "SELECT id, name FROM mqs_item WHERE id >= p_min ORDER BY id; SET p_RowsAffected = FOUND_ROWS(); " +
+            "SET p_Errcode = IF(p_RowsAffected = 0, 100, 0); END");
         Exec("CREATE OR REPLACE PROCEDURE mqs_clob(p_len INT, OUT p_text LONGTEXT, " + Status + ") BEGIN " +
             "SET p_text = REPEAT('x', p_len), p_Errcode = 0; END");
     }

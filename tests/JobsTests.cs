@@ -2,7 +2,9 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Transactions;
 using System.Web;
+using MQSCOMMON;
 using MQSDatabase;
 using Xunit;
 
@@ -74,19 +76,33 @@ public class JobsTests
     [MemberData(nameof(Db.Providers), MemberType = typeof(Db))]
     public void RefCursorRows(string provider)
     {
-        MQSConnection db = Db.Open(provider);
+        Db.Open(provider).Close();
+        // parameters bound by position: a cursor placeholder that is sent along breaks the call
+        ConfigManager.AppConnectionString = Db.App + ";Check Parameters=false";
+        MQSConnection db = MQSConnection.GetInstance();
         Db.Insert(db, 1, "one");
         Db.Insert(db, 2, "two");
         db.SetProcedureName("mqs_list");
         IDataParameter cursor = Db.Param(db, "p_cursor", DBNull.Value);
         cursor.Direction = ParameterDirection.Output;
         db.SetRefCursorDatatype(cursor);
-        db.AddParameters(new[] { Db.Param(db, "p_min", 2), cursor });
+        db.AddParameters(new[] { cursor, Db.Param(db, "p_min", 2) });
         using (IDataReader reader = db.ExecuteProcForRefCursor())
         {
             Assert.Equal(0, db.status.errcode);
+            Assert.Equal(1, db.status.rowcount);
             Assert.True(reader.Read());
             Assert.Equal("two", reader["name"]);
+            Assert.False(reader.Read());
+        }
+
+        db.status.uinfo = null;
+        db.ClearParameters();
+        db.AddParameter(cursor);
+        db.AddParameter(Db.Param(db, "p_min", 3));
+        using (IDataReader reader = db.ExecuteProcForRefCursor())
+        {
+            Assert.Equal(100, db.status.errcode);
             Assert.False(reader.Read());
         }
     }
@@ -167,6 +183,32 @@ public class JobsTests
     }
 
     [Fact]
+    public void AmbientTransactionCarriesWebRequestWork()
+    {
+        Db.Open("MQSADONet").Close();
+        using (TransactionScope scope = new TransactionScope())
+        {
+            Db.StartWebRequest();
+            try
+            {
+                MQSConnection db = MQSConnection.GetInstance();
+                db.BeginTransaction();
+                Db.Insert(db, 1, "one");
+                db.CommitTransaction();
+                Assert.Equal(0, db.status.errcode);
+                Assert.Null(HttpContext.Current.Items["Connection"]);
+                Assert.Equal(0, Db.Count());
+                scope.Complete();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+        Assert.Equal(1, Db.Count());
+    }
+
+    [Fact]
     public void EnterpriseServiceVotesNeedCom()
     {
         MQSConnection db = Db.Open("MQSEnterpriseService");
@@ -183,6 +225,9 @@ public class JobsTests
     {
         MQSConnection db = Db.Open(provider);
         Db.Insert(db, 1, "one");
+        ConfigManager.InstallPath = "missing";
+        Assert.Null(db.GetQueryText(1));
+        ConfigManager.InstallPath = AppDomain.CurrentDomain.BaseDirectory;
         Assert.Equal("one", db.ExecQuery(db.GetQueryText(1), new[] { Db.Param(db, "id", 1) }));
     }
 
@@ -218,9 +263,15 @@ public class JobsTests
             Assert.Equal("System Error Occurred", db.status.errmesg);
         db.ExecuteNonQuery();
         Assert.NotEqual(0, db.status.errcode);
+        db.SetQueryText("delete from mqs_item");
+        db.ExecuteNonQuery();
+        Assert.Equal(0, db.status.errcode);
         db.SetProcedureName("mqs_missing");
         db.ExecuteProc();
         Assert.Equal(errcode == -2 ? -2 : 1305, db.status.errcode);
+        db.SetQueryText("select name from mqs_item");
+        db.ExecuteQuery().Close();
+        Assert.Equal(0, db.status.errcode);
     }
 
     [Theory]
@@ -232,6 +283,7 @@ public class JobsTests
     public void MissingProcedureForRefCursorGivesStatus(string provider, int errcode)
     {
         MQSConnection db = Db.Open(provider);
+        db.status.uinfo = null;
         db.SetProcedureName("mqs_missing");
         Assert.Null(db.ExecuteProcForRefCursor());
         Assert.Equal(errcode, db.status.errcode);
