@@ -8,9 +8,9 @@ using MQSCOMMON;
 using MQSDatabase;
 using Xunit;
 
-// The jobs of ../shared/JOBS.md, through MQSConnection.GetInstance() as an application calls it, for each provider
+// What the library offers, through MQSConnection.GetInstance() as an application calls it, for each provider
 // where it takes a path of its own.
-public class JobsTests
+public class MQSConnectionTests
 {
     [Theory]
     [MemberData(nameof(Db.Providers), MemberType = typeof(Db))]
