@@ -152,8 +152,8 @@ using MQSCOMMON;
 					}
 					else
 					{
-						HttpContext.Current.Items["Connection"]	= (IDbConnection)sConnection; 
-						HttpContext.Current.Items["Transaction"]	= (IDbTransaction)sTransaction; 
+						HttpContext.Current.Items["Connection"]	= sConnection; 
+						HttpContext.Current.Items["Transaction"]	= sTransaction; 
 					}
 				}
 
@@ -472,13 +472,12 @@ using MQSCOMMON;
 				if (this.mCommand == null)
 					throw new ObjectDisposedException(this.GetType().FullName);
 				mCommand.Parameters.Clear();
-				foreach (IDataParameter p_AddParam in parameters)
+				foreach (IDataParameter param in parameters)
 				{
-					IDataParameter param = p_AddParam;
-					bool bFound	= (Int32)((MySql.Data.MySqlClient.MySqlParameter)param).MySqlDbType == (Int32)MySql.Data.MySqlClient.MySqlDbType.TinyBlob;
+					bool bFound	= ((MySql.Data.MySqlClient.MySqlParameter)param).MySqlDbType == MySql.Data.MySqlClient.MySqlDbType.TinyBlob;
 					for(int outcnt = 0; outcnt < mCommand.Parameters.Count; outcnt++)
 					{
-                        if((Int32)((MySql.Data.MySqlClient.MySqlParameter)param).MySqlDbType  == (Int32)MySql.Data.MySqlClient.MySqlDbType.TinyBlob)
+                        if(((MySql.Data.MySqlClient.MySqlParameter)param).MySqlDbType == MySql.Data.MySqlClient.MySqlDbType.TinyBlob)
 						{
 							bFound		= true;
 							break;
@@ -491,7 +490,7 @@ using MQSCOMMON;
 					}
 					if(!bFound)
 					{
-						if(((System.Data.DbType)(param.DbType)).ToString().Equals(((System.Data.DbType)(System.Data.DbType.String)).ToString()) && param.Value != System.DBNull.Value && String.IsNullOrEmpty(Convert.ToString(param.Value)))
+						if(param.DbType == DbType.String && param.Value != System.DBNull.Value && String.IsNullOrEmpty(Convert.ToString(param.Value)))
 							param.Value								= System.DBNull.Value;
 						mCommand.Parameters.Add(param);
 					}
@@ -525,10 +524,10 @@ using MQSCOMMON;
 				if (this.mCommand == null)
 					throw new ObjectDisposedException(this.GetType().FullName);
 
-                bool bFound	= (Int32)((MySql.Data.MySqlClient.MySqlParameter)parameter).MySqlDbType == (Int32)MySql.Data.MySqlClient.MySqlDbType.TinyBlob;
+                bool bFound	= ((MySql.Data.MySqlClient.MySqlParameter)parameter).MySqlDbType == MySql.Data.MySqlClient.MySqlDbType.TinyBlob;
 				for(int outcnt = 0; outcnt < mCommand.Parameters.Count; outcnt++)
 				{
-                    if((Int32)((MySql.Data.MySqlClient.MySqlParameter)parameter).MySqlDbType == (Int32)MySql.Data.MySqlClient.MySqlDbType.TinyBlob)
+                    if(((MySql.Data.MySqlClient.MySqlParameter)parameter).MySqlDbType == MySql.Data.MySqlClient.MySqlDbType.TinyBlob)
 					{
 						bFound		= true;
 						break;
@@ -541,7 +540,7 @@ using MQSCOMMON;
 				}
 				if(!bFound)
 				{
-					if(((System.Data.DbType)(parameter.DbType)).ToString().Equals(((System.Data.DbType)(System.Data.DbType.String)).ToString()) && parameter.Value != System.DBNull.Value && String.IsNullOrEmpty(Convert.ToString(parameter.Value)))
+					if(parameter.DbType == DbType.String && parameter.Value != System.DBNull.Value && String.IsNullOrEmpty(Convert.ToString(parameter.Value)))
 						parameter.Value								= System.DBNull.Value;
 					mCommand.Parameters.Add(parameter);
 				}
