@@ -245,8 +245,7 @@ namespace MQSDatabase
 
                     if (Transaction.Current != null)
                     {
-                        Transaction tsTransaction = Transaction.Current;
-                        tsTransaction.Rollback();
+                        Transaction.Current.Rollback();
                     }
                     
                     System.Web.HttpContext.Current.Items["Connection"] = null ;
@@ -267,8 +266,7 @@ namespace MQSDatabase
 
                     if (Transaction.Current != null)
                     {
-                        Transaction tsTransaction = Transaction.Current;
-                        tsTransaction.Rollback();
+                        Transaction.Current.Rollback();
                     }
                     
                     if (sConnection != null)
@@ -377,7 +375,7 @@ namespace MQSDatabase
 
                 mStatus.errcode		= (((IDbDataParameter)mCommand.Parameters["p_Errcode"]).Value == DBNull.Value) ? 0 : ((int)(((IDbDataParameter)mCommand.Parameters["p_Errcode"]).Value));
                 mStatus.errmesg		= (((IDbDataParameter)mCommand.Parameters["p_Errmesg"]).Value == DBNull.Value) ? string.Empty : ((IDbDataParameter)mCommand.Parameters["p_Errmesg"]).Value.ToString();
-                mStatus.rowcount	= (((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value == DBNull.Value) ? Convert.ToInt32(0) : ((int)(((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value));
+                mStatus.rowcount	= (((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value == DBNull.Value) ? 0 : ((int)(((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value));
             
                 if((mStatus.uinfo != null) && (mStatus.uinfo.loglevel > 1))
                 {

@@ -114,7 +114,7 @@ namespace MQSDatabase
                 {
                     sTransactionsCount = Convert.ToInt16(System.Web.HttpContext.Current.Items["TransactionsCount"]);
                 }
-                return sTransactionsCount == 0 ? true : false;
+                return sTransactionsCount == 0;
             }
             catch (Exception e)
             {
@@ -153,8 +153,7 @@ namespace MQSDatabase
             try
             {
                 mStatus.Init();
-                int rowcount = mCommand.ExecuteNonQuery();
-                mStatus.rowcount = rowcount;
+                mStatus.rowcount = mCommand.ExecuteNonQuery();
             }
             catch (MySql.Data.MySqlClient.MySqlException SqlEx)
             {
@@ -590,9 +589,9 @@ namespace MQSDatabase
                 mCommand.CommandType = CommandType.StoredProcedure;
                 mCommand.ExecuteNonQuery();
 
-                mStatus.errcode = parameters[0].Value == DBNull.Value ? Convert.ToInt32(0) : Convert.ToInt32(parameters[0].Value);
+                mStatus.errcode = parameters[0].Value == DBNull.Value ? 0 : Convert.ToInt32(parameters[0].Value);
                 mStatus.errmesg = parameters[1].Value == DBNull.Value ? string.Empty : parameters[1].Value.ToString();
-                mStatus.rowcount = parameters[2].Value == DBNull.Value ? Convert.ToInt32(0) : Convert.ToInt32(parameters[2].Value);
+                mStatus.rowcount = parameters[2].Value == DBNull.Value ? 0 : Convert.ToInt32(parameters[2].Value);
 
                 // log the procedure name if the log level is above 1
                 if (mStatus.uinfo != null)

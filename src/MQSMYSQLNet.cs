@@ -397,7 +397,7 @@ using MQSCOMMON;
                 
 				mStatus.errcode				= ((IDbDataParameter)mCommand.Parameters["p_Errcode"]).Value		== DBNull.Value ? 0 : (int)((IDbDataParameter)mCommand.Parameters["p_Errcode"]).Value;
 				mStatus.errmesg				= ((IDbDataParameter)mCommand.Parameters["p_Errmesg"]).Value		== DBNull.Value ? string.Empty : ((IDbDataParameter)mCommand.Parameters["p_Errmesg"]).Value.ToString();
-				mStatus.rowcount			= ((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value	== DBNull.Value ? Convert.ToInt32(0) : (int)((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value;
+				mStatus.rowcount			= ((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value	== DBNull.Value ? 0 : (int)((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value;
 
 				if(mStatus.uinfo != null && mStatus.uinfo.loglevel > 1)
 				{

@@ -330,9 +330,9 @@ namespace MQSDatabase
 						break;
 					}
 				}
-				mStatus.errcode	= parameter[0].Value==DBNull.Value?Convert.ToInt32(0):Convert.ToInt32(parameter[0].Value);
+				mStatus.errcode	= parameter[0].Value==DBNull.Value?0:Convert.ToInt32(parameter[0].Value);
 				mStatus.errmesg	= parameter[1].Value==DBNull.Value?string.Empty : parameter[1].Value.ToString();
-				mStatus.rowcount= parameter[2].Value==DBNull.Value?Convert.ToInt32(0) : Convert.ToInt32(parameter[2].Value);
+				mStatus.rowcount= parameter[2].Value==DBNull.Value?0 : Convert.ToInt32(parameter[2].Value);
 				if (mStatus.uinfo!=null && mStatus.uinfo.loglevel > 1)
 				{
 					MQSLog.Debug("Procedure Name : " + mCommand.CommandText,mStatus.uinfo);

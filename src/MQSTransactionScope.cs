@@ -112,8 +112,7 @@ namespace MQSDatabase
                 // a nested transaction.
                 if (AreAllTransactionsCompleted())
                 {
-                    Transaction current = Transaction.Current;
-                    CommittableTransaction trans = current as CommittableTransaction;
+                    CommittableTransaction trans = Transaction.Current as CommittableTransaction;
                     if (trans != null)
                     {
                         if (System.Web.HttpContext.Current == null)
@@ -143,8 +142,7 @@ namespace MQSDatabase
         {
             try
             {
-                Transaction current = Transaction.Current;
-                CommittableTransaction trans = current as CommittableTransaction;
+                CommittableTransaction trans = Transaction.Current as CommittableTransaction;
 
                 if (trans != null)
                 {
@@ -251,7 +249,7 @@ namespace MQSDatabase
 
                 mStatus.errcode		= (((IDbDataParameter)mCommand.Parameters["p_Errcode"]).Value == DBNull.Value) ? 0 : ((int)(((IDbDataParameter)mCommand.Parameters["p_Errcode"]).Value));
                 mStatus.errmesg		= (((IDbDataParameter)mCommand.Parameters["p_Errmesg"]).Value == DBNull.Value) ? string.Empty : ((IDbDataParameter)mCommand.Parameters["p_Errmesg"]).Value.ToString();
-                mStatus.rowcount	= (((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value == DBNull.Value) ? Convert.ToInt32(0) : ((int)(((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value));
+                mStatus.rowcount	= (((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value == DBNull.Value) ? 0 : ((int)(((IDbDataParameter)mCommand.Parameters["p_RowsAffected"]).Value));
             
                 if((mStatus.uinfo != null) && (mStatus.uinfo.loglevel > 1))
                 {
